@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using Autodesk.Revit.UI;
+using RevitHost;
+
+namespace Selmemex.Tests
+{
+    // Runs a test on its own UI thread, in the Revit stand-in, and answers its dialogs in turn from
+    // a timer, as a user would.
+    public class Gui
+    {
+        public static readonly string Bin = Path.GetDirectoryName(typeof(Gui).Assembly.Location);
+        public static readonly string Uploads = Environment.GetEnvironmentVariable("PORTAL_UPLOADS");
+        private readonly Queue<Func<Form, bool>> steps = new Queue<Func<Form, bool>>();
+        private readonly long logStart;
+        public readonly Host Host;
+        public readonly List<string> Messages = new List<string>();
+
+        private Gui(string model)
+        {
+            File.Copy(Path.Combine(Bin, "portal.ini"), Path.Combine(Bin, "exportbimit.ini"), true);
+            logStart = File.Exists(LogPath) ? new FileInfo(LogPath).Length : 0;
+            Host = new Host(Path.Combine(Bin, "Selmemex.addin"), model == null ? null : Path.Combine(Bin, "models", model));
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+            timer.Tick += (s, e) =>
+            {
+                Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f != Host);
+                if (form != null && steps.Count > 0 && steps.Peek()(form)) steps.Dequeue();
+            };
+        }
+
+        private static string LogPath => Path.Combine(Bin, "exportbimit.log");
+
+        public string Log
+        {
+            get
+            {
+                using (FileStream stream = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    stream.Position = logStart;
+                    return new StreamReader(stream).ReadToEnd();
+                }
+            }
+        }
+
+        // Every test runs on this one UI thread: WinForms under Mono keeps one marshaling control
+        // for all synchronization contexts.
+        private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+
+        static Gui()
+        {
+            Thread thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (Action action in work.GetConsumingEnumerable()) action();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
+        public static void Run(string model, Action<Gui> script)
+        {
+            Exception error = null;
+            ManualResetEventSlim done = new ManualResetEventSlim();
+            work.Add(() =>
+            {
+                try
+                {
+                    script(new Gui(model));
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
+                done.Set();
+            });
+            done.Wait();
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        // The next dialog of this type is answered by the action.
+        public Gui On<T>(Action<T> answer) where T : Form
+        {
+            steps.Enqueue(f =>
+            {
+                if (!(f is T)) return false;
+                answer((T)f);
+                return true;
+            });
+            return this;
+        }
+
+        // The next message box with this title is read and closed.
+        public Gui OnMessage(string title)
+        {
+            steps.Enqueue(f =>
+            {
+                if (f.Text != title || f.GetType() != typeof(Form)) return false;
+                Messages.Add(f.Controls.OfType<Label>().First().Text);
+                f.Close();
+                return true;
+            });
+            return this;
+        }
+
+        public Result Press(string button) => Host.Press(button);
+
+        // Pumps messages until every dialog was answered and the condition holds.
+        public void Until(Func<bool> done, int seconds = 60)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (steps.Count > 0 || !done())
+            {
+                if (DateTime.Now > end) throw new TimeoutException("Dialogs left: " + steps.Count + "\n" + Log);
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        public void SignIn()
+        {
+            On<Form2>(f =>
+            {
+                f.textBox1.Text = "ivanov";
+                f.textBox2.Text = "Selmemex-2026";
+                f.checkBox1.Checked = true;
+                f.button1.PerformClick();
+            });
+            Press("Login");
+            Until(() => Export.token != null);
+        }
+
+        public void ChooseProject(string name = "Башня")
+        {
+            On<Form1>(f =>
+            {
+                f.listBox1.SelectedItem = name;
+                f.button1.PerformClick();
+            });
+            Press("Project");
+            Until(() => Panel[3]);
+        }
+
+        public bool[] Panel => new[] { "Login", "Project", "Export", "Pack", "Exit" }.Select(b => Host.Find(b).Enabled).ToArray();
+    }
+}
