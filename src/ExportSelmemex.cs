@@ -409,7 +409,7 @@ namespace Selmemex {
                                             else{
                                                 progress.upd(Export.DtoD(timeStart), "Без передачи View3D файла", "Без передачи View3D файла");
                                             }
-                                            File.Delete(dir+"\\IFC\\"+ PPP+ Export.fileType);
+                                            File.Delete(dir+"\\IFC\\"+ modelName+ Export.fileType);
                                         }
                                         modelName = null;
                                     }
@@ -591,7 +591,7 @@ namespace Selmemex {
                                     else{
                                         progress.upd(Export.DtoD(timeStart), "Без передачи файла", "Без передачи файла");
                                     }
-                                    File.Delete(Export.path_batch_files+"\\PDF\\" + Export.projectName + "_" + Export.modelName+".pdf");
+                                    File.Delete(dir+"\\PDF\\" + Export.projectName + "_" + Export.modelName+".pdf");
                                 }
                                 else{
                                     Export.addLog("No send file pdf");

@@ -148,6 +148,11 @@ namespace Selmemex.Tests
             Until(() => Panel[3]);
         }
 
+        // The export or the batch ran to its end: the progress window's button closes it.
+        public static bool Finished => Application.OpenForms.OfType<Form4>().Any(f => f.button1.Text == "Закрыть");
+
+        public static string Upload(params string[] path) => Path.Combine(new[] { Uploads }.Concat(path).ToArray());
+
         public bool[] Panel => new[] { "Login", "Project", "Export", "Pack", "Exit" }.Select(b => Host.Find(b).Enabled).ToArray();
     }
 }
