@@ -1,0 +1,93 @@
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.UI;
+using Xunit;
+
+namespace Selmemex.Tests
+{
+    public class BatchTests
+    {
+        private const string Project = "2b0d6a52-4c1e-4f3a-9a57-0c8e51f3b001";
+        private static readonly string Output = Path.Combine(Gui.Bin, "batch");
+
+        private static string Model(string name) => Path.Combine(Gui.Bin, "models", name);
+
+        private static string[] Uploaded(string kind)
+        {
+            string folder = Gui.Upload(Project, kind);
+            return Directory.Exists(folder) ? Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f).ToArray() : new string[0];
+        }
+
+        private static void Batch(Gui gui, bool links, string views, params string[] models)
+        {
+            foreach (string kind in new[] { "revision", "drawing" })
+            {
+                if (Directory.Exists(Gui.Upload(Project, kind))) Directory.Delete(Gui.Upload(Project, kind), true);
+            }
+            gui.SignIn();
+            gui.ChooseProject();
+            gui.On<Form3>(f =>
+            {
+                f.listBoxFiles.Items.AddRange(models.Select(Model).ToArray());
+                f.textBoxFolder.Text = Output;
+                f.checkBoxLinks.Checked = links;
+                f.checkBox3D.Checked = views != null;
+                f.textBox3D.Text = views;
+                f.checkBoxPdf.Checked = true;
+                f.comboBoxFileType.SelectedItem = "IFC";
+                f.buttonOK.PerformClick();
+            });
+            Assert.Equal(Result.Succeeded, gui.Press("Pack"));
+            gui.Until(() => Gui.Finished);
+            Assert.Empty(Directory.GetFiles(Output, "*", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void LinksOnAddTheLinkedModel()
+        {
+            Gui.Run("Tower.rvt", gui =>
+            {
+                Batch(gui, true, null, "Tower.rvt");
+                Assert.Equal(new[] { "Annex.ifc", "Tower.ifc" }, Uploaded("revision"));
+                Assert.Equal(new[] { "Tower.pdf" }, Uploaded("drawing"));
+                Assert.Contains("Sheets: A101 Plan, A201 Sections", File.ReadAllText(Gui.Upload(Project, "drawing", "Tower.pdf")));
+            });
+        }
+
+        [Fact]
+        public void LinksOffDropTheLinkedModelAndUnreadableFilesAreLeftOut()
+        {
+            Gui.Run("Tower.rvt", gui =>
+            {
+                Batch(gui, false, null, "Tower.rvt", "Annex.rvt", "Missing.rvt");
+                Assert.Equal(new[] { "Tower.ifc" }, Uploaded("revision"));
+                Assert.Equal(new[] { "Annex.pdf", "Tower.pdf" }, Uploaded("drawing"));
+                Assert.Contains("Ошибка открытия файла: " + Model("Missing.rvt") + " исключен из списка", gui.Log);
+            });
+        }
+
+        [Fact]
+        public void EachViewIsNamedAfterItsModel()
+        {
+            Gui.Run("Tower.rvt", gui =>
+            {
+                Batch(gui, true, "Coord;Facade", "Tower.rvt");
+                Assert.Equal(new[] { "Annex_Coord.ifc", "Tower_Coord.ifc", "Tower_Facade.ifc" }, Uploaded("revision"));
+            });
+        }
+
+        [Fact]
+        public void CancelledSettingsExportNothing()
+        {
+            Gui.Run("Tower.rvt", gui =>
+            {
+                gui.SignIn();
+                gui.ChooseProject();
+                gui.On<Form3>(f => f.buttonCancel.PerformClick()).OnMessage("Внимание");
+                Assert.Equal(Result.Cancelled, gui.Press("Pack"));
+                Assert.Equal(new[] { "Операция отменена!" }, gui.Messages);
+                Assert.DoesNotContain("Batch transfer", gui.Log);
+            });
+        }
+    }
+}
