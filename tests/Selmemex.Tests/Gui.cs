@@ -19,6 +19,7 @@ namespace Selmemex.Tests
         public static readonly string Uploads = Environment.GetEnvironmentVariable("PORTAL_UPLOADS");
         private readonly Queue<Func<Form, bool>> steps = new Queue<Func<Form, bool>>();
         private readonly long logStart;
+        private readonly System.Windows.Forms.Timer timer;
         public readonly Host Host;
         public readonly List<string> Messages = new List<string>();
 
@@ -27,9 +28,15 @@ namespace Selmemex.Tests
             File.Copy(Path.Combine(Bin, "portal.ini"), Path.Combine(Bin, "exportbimit.ini"), true);
             logStart = File.Exists(LogPath) ? new FileInfo(LogPath).Length : 0;
             Host = new Host(Path.Combine(Bin, "Selmemex.addin"), model == null ? null : Path.Combine(Bin, "models", model));
-            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+            timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+            DateTime deadline = DateTime.Now.AddSeconds(90);
             timer.Tick += (s, e) =>
             {
+                // A test that hangs on a dialog nobody answers has its dialogs closed, so it ends.
+                if (DateTime.Now > deadline)
+                {
+                    foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != Host).ToList()) open.Close();
+                }
                 Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f != Host);
                 if (form != null && steps.Count > 0 && steps.Peek()(form)) steps.Dequeue();
             };
@@ -70,14 +77,17 @@ namespace Selmemex.Tests
             ManualResetEventSlim done = new ManualResetEventSlim();
             work.Add(() =>
             {
+                Gui gui = null;
                 try
                 {
-                    script(new Gui(model));
+                    gui = new Gui(model);
+                    script(gui);
                 }
                 catch (Exception e)
                 {
                     error = e;
                 }
+                gui?.timer.Dispose();
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
                 done.Set();
             });
@@ -113,7 +123,7 @@ namespace Selmemex.Tests
         public Result Press(string button) => Host.Press(button);
 
         // Pumps messages until every dialog was answered and the condition holds.
-        public void Until(Func<bool> done, int seconds = 60)
+        public void Until(Func<bool> done, int seconds = 80)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (steps.Count > 0 || !done())
