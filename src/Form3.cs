@@ -56,7 +56,7 @@ namespace Selmemex
         {
             this.batch = batch;
             Text = batch ? "Пакетный экспорт: настройки" : "Экспорт: настройки";
-            ClientSize = new System.Drawing.Size(660, 600);
+            ClientSize = new System.Drawing.Size(960, 600);
             StartPosition = FormStartPosition.CenterScreen;
             FlowLayoutPanel flow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, AutoScroll = true };
             comboBoxVersion.Items.AddRange(new object[] { "IFC 2x3 file format", "IFC GSA COBIE 2010 file format", "IFC 2x3 Coordination View 2.0 file format",

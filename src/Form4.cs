@@ -8,14 +8,14 @@ namespace Selmemex
         private static readonly string[] outcomes = { "IFC создано", "IFC не создано", "IFC отправлено", "PDF создано", "PDF отправлено" };
         private readonly int[] counts = new int[outcomes.Length];
         public Label labelTime = new Label { Left = 12, Top = 12, Width = 100 };
-        public Label labelStatus = new Label { Left = 120, Top = 12, Width = 400 };
-        public ListBox listBox1 = new ListBox { Left = 12, Top = 40, Width = 508, Height = 200, HorizontalScrollbar = true };
-        public Label labelStat = new Label { Left = 12, Top = 248, Width = 508, Height = 20 };
-        public Button button1 = new Button { Left = 420, Top = 276, Width = 100, Text = "Отмена" };
+        public Label labelStatus = new Label { Left = 120, Top = 12, Width = 500 };
+        public ListBox listBox1 = new ListBox { Left = 12, Top = 40, Width = 608, Height = 200, HorizontalScrollbar = true };
+        public Label labelStat = new Label { Left = 12, Top = 248, Width = 608, Height = 20 };
+        public Button button1 = new Button { Left = 520, Top = 276, Width = 100, Text = "Отмена" };
 
         public Form4()
         {
-            ClientSize = new System.Drawing.Size(532, 312);
+            ClientSize = new System.Drawing.Size(632, 312);
             StartPosition = FormStartPosition.CenterScreen;
             Controls.AddRange(new Control[] { labelTime, labelStatus, listBox1, labelStat, button1 });
             button1.Click += (s, e) =>
