@@ -37,8 +37,14 @@ namespace Selmemex.Tests
                 {
                     foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != Host).ToList()) open.Close();
                 }
-                Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f != Host);
-                if (form != null && steps.Count > 0 && steps.Peek()(form)) steps.Dequeue();
+                foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f != Host).Reverse().ToList())
+                {
+                    if (steps.Count > 0 && steps.Peek()(form))
+                    {
+                        steps.Dequeue();
+                        break;
+                    }
+                }
             };
         }
 
@@ -128,7 +134,8 @@ namespace Selmemex.Tests
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (steps.Count > 0 || !done())
             {
-                if (DateTime.Now > end) throw new TimeoutException("Dialogs left: " + steps.Count + "\n" + Log);
+                if (DateTime.Now > end) throw new TimeoutException("Dialogs left: " + steps.Count + ", open: "
+                    + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + (f.Visible ? "+" : "-"))) + "\n" + Log);
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
