@@ -16,6 +16,7 @@ namespace Selmemex {
     internal class ExportSelmemex : IExternalCommand {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements) {
             RevitTask.Initialize(commandData.Application);
+            Export.ifcFile = false;
             try {
                 Models();
             }
@@ -31,7 +32,8 @@ namespace Selmemex {
             
             // Both flags are cleared when Execute returns, which comes after the synchronous part
             // of Models and Exports, not necessarily after they finish. The settings dialog in
-            // Exports is shown only while ifcFile is false.
+            // Exports is shown only while ifcFile is false, so it is cleared on entry as well: a
+            // per-view or batch export that ends later leaves it true.
             Export.ifcFile = false;
             Export.pdfFile = false;
             return Result.Succeeded;

@@ -56,7 +56,7 @@ namespace Selmemex.Tests
         }
 
         [Fact]
-        public void EachViewGoesToItsBranch()
+        public void EachViewGoesToItsBranchThenCancelledSettingsExportNothing()
         {
             Gui.Run("Tower.rvt", gui =>
             {
@@ -69,6 +69,15 @@ namespace Selmemex.Tests
                 Assert.Equal(branch, (string)Selmemex.Export.listModels.Single(m => (string)m["title"] == "Facade" && (string)m["parentUuid"] == Architecture)["uuid"]);
                 Assert.False(File.Exists(Path.Combine(Local, "IFC", "Coord.ifc")));
                 Assert.False(File.Exists(Path.Combine(Local, "IFC", "Facade.ifc")));
+
+                // The next export asks for the settings again; cancelling them exports nothing.
+                string log = gui.Log;
+                gui.On<MainForm>(f => f.button2.PerformClick()).On<Form3>(f => f.buttonCancel.PerformClick()).OnMessage("Exports error: Не выбрана IFCVersion");
+                gui.Press("Export");
+                gui.Until(() => gui.Messages.Count == 1);
+                Assert.Equal("Операция отменена!", gui.Messages[0]);
+                Assert.Null(Selmemex.Export.modelUuid);
+                Assert.DoesNotContain("Exports create", gui.Log.Substring(log.Length));
             });
         }
 
@@ -83,22 +92,6 @@ namespace Selmemex.Tests
                 Assert.True(File.Exists(Path.Combine(model, "revision", "Башня_Конструкции.ifc")));
                 Assert.False(Directory.Exists(Path.Combine(model, "drawing")));
                 Assert.Contains("No pdf cteate: 0 / 0", gui.Log);
-            });
-        }
-
-        [Fact]
-        public void CancelledSettingsExportNothing()
-        {
-            Gui.Run("Tower.rvt", gui =>
-            {
-                gui.SignIn();
-                gui.ChooseProject();
-                gui.On<MainForm>(f => f.button2.PerformClick()).On<Form3>(f => f.buttonCancel.PerformClick()).OnMessage("Exports error: Не выбрана IFCVersion");
-                gui.Press("Export");
-                gui.Until(() => gui.Messages.Count == 1);
-                Assert.Equal("Операция отменена!", gui.Messages[0]);
-                Assert.Null(Selmemex.Export.modelUuid);
-                Assert.DoesNotContain("Exports create file", gui.Log);
             });
         }
     }

@@ -151,7 +151,7 @@ namespace Selmemex.Tests
                 f.button1.PerformClick();
             });
             Press("Login");
-            Until(() => Export.token != null);
+            Until(() => Panel[1]);
         }
 
         public void ChooseProject(string name = "Башня")

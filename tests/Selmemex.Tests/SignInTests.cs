@@ -30,7 +30,7 @@ namespace Selmemex.Tests
                 });
                 gui.Press("Exit");
                 gui.Press("Login");
-                gui.Until(() => Export.token != null);
+                gui.Until(() => gui.Panel[1]);
                 Assert.Equal("ivanov/Selmemex-2026/True", offered);
                 Assert.Equal("", ini.Read("Username", "Step1"));
             });
