@@ -43,7 +43,7 @@ namespace Selmemex.Tests
         }
 
         [Fact]
-        public void LinksOnAddTheLinkedModel()
+        public void LinksOnAddTheLinkedModelThenExportAsksForItsSettings()
         {
             Gui.Run("Tower.rvt", gui =>
             {
@@ -51,6 +51,15 @@ namespace Selmemex.Tests
                 Assert.Equal(new[] { "Annex.ifc", "Tower.ifc" }, Uploaded("revision"));
                 Assert.Equal(new[] { "Tower.pdf" }, Uploaded("drawing"));
                 Assert.Contains("Sheets: A101 Plan, A201 Sections", File.ReadAllText(Gui.Upload(Project, "drawing", "Tower.pdf")));
+
+                // After a batch, Export asks for its settings again; cancelling them exports nothing.
+                string log = gui.Log;
+                gui.On<MainForm>(f => f.button2.PerformClick()).On<Form3>(f => f.buttonCancel.PerformClick()).OnMessage("Exports error: Не выбрана IFCVersion");
+                gui.Press("Export");
+                gui.Until(() => gui.Messages.Count == 1);
+                Assert.Equal("Операция отменена!", gui.Messages[0]);
+                Assert.Null(Export.modelUuid);
+                Assert.DoesNotContain("Exports create", gui.Log.Substring(log.Length));
             });
         }
 

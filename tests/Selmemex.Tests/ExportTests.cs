@@ -56,7 +56,7 @@ namespace Selmemex.Tests
         }
 
         [Fact]
-        public void EachViewGoesToItsBranchThenCancelledSettingsExportNothing()
+        public void EachViewGoesToItsBranch()
         {
             Gui.Run("Tower.rvt", gui =>
             {
@@ -69,15 +69,6 @@ namespace Selmemex.Tests
                 Assert.Equal(branch, (string)Selmemex.Export.listModels.Single(m => (string)m["title"] == "Facade" && (string)m["parentUuid"] == Architecture)["uuid"]);
                 Assert.False(File.Exists(Path.Combine(Local, "IFC", "Coord.ifc")));
                 Assert.False(File.Exists(Path.Combine(Local, "IFC", "Facade.ifc")));
-
-                // The next export asks for the settings again; cancelling them exports nothing.
-                string log = gui.Log;
-                gui.On<MainForm>(f => f.button2.PerformClick()).On<Form3>(f => f.buttonCancel.PerformClick()).OnMessage("Exports error: Не выбрана IFCVersion");
-                gui.Press("Export");
-                gui.Until(() => gui.Messages.Count == 1);
-                Assert.Equal("Операция отменена!", gui.Messages[0]);
-                Assert.Null(Selmemex.Export.modelUuid);
-                Assert.DoesNotContain("Exports create", gui.Log.Substring(log.Length));
             });
         }
 
