@@ -307,10 +307,9 @@ namespace Selmemex
                                     // removed instead, even if the user also selected it directly.
                                     if (Export.link_files)
                                     {
-                                        // This only checks the original selection. A link shared
-                                        // by two models is queued twice, and is then exported and
-                                        // uploaded twice.
-                                        if (!Export.files.Contains(link_path))
+                                        // A link shared by two models, or also chosen directly,
+                                        // is queued once.
+                                        if (!Export.files.Contains(link_path) && !link_files.Contains(link_path))
                                         {
                                             link_files.Add(link_path);
                                             Export.addLog("Add: " + link_path);
@@ -390,13 +389,13 @@ namespace Selmemex
 
                         if (Export.views.Count > 0)
                         {
+                            // The model itself is made the active UI document, so its views are
+                            // activated and exported from it.
+                            Export.app.OpenAndActivateDocument(path);
                             foreach (View3D vw3 in Export.views)
                             {
                                 bool active = false;
                                 try{
-                                    // The view is activated on the active UI document, not on
-                                    // Export.doc. The export below therefore also runs against
-                                    // that UI document.
                                     Export.app.ActiveUIDocument.ActiveView = vw3;
                                     // These view parameter changes are committed and stay in the
                                     // document. If setting them throws, the view is skipped.

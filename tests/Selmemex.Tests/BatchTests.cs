@@ -76,12 +76,15 @@ namespace Selmemex.Tests
         }
 
         [Fact]
-        public void EachViewIsNamedAfterItsModel()
+        public void EachViewComesFromItsModelAndASharedLinkIsExportedOnce()
         {
             Gui.Run("Tower.rvt", gui =>
             {
-                Batch(gui, true, "Coord;Facade", "Tower.rvt");
-                Assert.Equal(new[] { "Annex_Coord.ifc", "Tower_Coord.ifc", "Tower_Facade.ifc" }, Uploaded("revision"));
+                Batch(gui, true, "Coord;Facade", "Tower.rvt", "Wing.rvt");
+                Assert.Equal(new[] { "Annex_Coord.ifc", "Tower_Coord.ifc", "Tower_Facade.ifc", "Wing_Coord.ifc" }, Uploaded("revision"));
+                Assert.Contains("Model: Annex\nView: Coord\n", File.ReadAllText(Gui.Upload(Project, "revision", "Annex_Coord.ifc")));
+                Assert.Contains("Model: Tower\nView: Facade\n", File.ReadAllText(Gui.Upload(Project, "revision", "Tower_Facade.ifc")));
+                Assert.Single(gui.Log.Split('\n'), l => l.EndsWith("Input file: " + Model("Annex.rvt")));
             });
         }
 
