@@ -16,6 +16,8 @@ namespace Selmemex {
     internal class ExportSelmemex : IExternalCommand {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements) {
             RevitTask.Initialize(commandData.Application);
+            // The open model is exported; a batch leaves Export.doc at the last model it opened.
+            Export.doc = commandData.Application.ActiveUIDocument?.Document;
             Export.ifcFile = false;
             try {
                 Models();
@@ -40,17 +42,17 @@ namespace Selmemex {
         }
 
         /// <summary>
-        /// Also async void. Execute moves on to Exports once this method reaches its first await,
-        /// so Exports can start before the model picker has closed.
+        /// Waits for the model list, so the model picker has closed before Execute moves on to
+        /// Exports.
         /// </summary>
-        public static async void Models(){
+        public static void Models(){
             // Clears the previous selection so that a cancelled picker leaves modelUuid null. A
             // stale uuid from an earlier run would otherwise be logged and used as the upload
             // target.
             Export.modelName = null;
             Export.modelUuid = null;
             if (Export.projectToken != null){
-                await ChoosModel.Modlist();
+                Task.Run(() => ChoosModel.Modlist()).Wait();
                 if (Export.listModels != null){
                     MainForm choosModel = new MainForm(Export.listModels);
                     choosModel.ShowDialog();
@@ -298,6 +300,7 @@ namespace Selmemex {
                                 
                                 foreach (View3D view in Export.views){
                                     bool ac = false;
+                                    Export.ifcFile = false;
                                     try{
                                         // The view must be made active first, because the per-view
                                         // export below takes its filter from the active view.
@@ -374,8 +377,8 @@ namespace Selmemex {
                                             }
                                         }
                                         if(Export.canselExport){return;}
-                                        // ifcFile stays true after the first successful view. A
-                                        // later view whose export fails still enters this block.
+                                        // ifcFile is set again for each view, so only a view
+                                        // whose export succeeded is uploaded.
                                         if (Export.ifcFile){
                                             if (upload != "NO"){
                                                 progress.upd(Export.DtoD(timeStart), "Отправка View3D на сайт", "Отправка View3D на сайт файла "+ dir + "\\IFC\\" + modelName + Export.fileType);
@@ -385,7 +388,7 @@ namespace Selmemex {
                                                     // The timestamp only makes the multipart boundary
                                                     // differ between uploads.
                                                     var formData = new MultipartFormDataContent("Upload----" + DateTime.Now.ToString(CultureInfo.InvariantCulture));
-                                                    FileStream fileStream = new FileStream(dir + "\\IFC\\" + modelName + Export.fileType, FileMode.Open);
+                                                    using FileStream fileStream = new FileStream(dir + "\\IFC\\" + modelName + Export.fileType, FileMode.Open);
                                                     formData.Add(new StreamContent(fileStream), "file", Path.GetFileName(dir + "\\IFC\\" + modelName + Export.fileType));
                                                     HttpResponseMessage resultPOST = PackSelmemex.Post(path1, formData);
                                                     string xml = await resultPOST.Content.ReadAsStringAsync();
@@ -460,7 +463,7 @@ namespace Selmemex {
                                             // instead.
                                             path1 = path1.Replace("{modeluuid}", Export.modelUuid);
                                             var formData = new MultipartFormDataContent("Upload----" + DateTime.Now.ToString(CultureInfo.InvariantCulture));
-                                            FileStream fileStream = new FileStream(dir + "\\IFC\\" + PPP + Export.fileType, FileMode.Open);
+                                            using FileStream fileStream = new FileStream(dir + "\\IFC\\" + PPP + Export.fileType, FileMode.Open);
                                             formData.Add(new StreamContent(fileStream), "file", Path.GetFileName(dir + "\\IFC\\" + PPP + Export.fileType));
                                             HttpResponseMessage resultPOST = PackSelmemex.Post(path1, formData);
                                             string xml = await resultPOST.Content.ReadAsStringAsync();
@@ -488,7 +491,9 @@ namespace Selmemex {
                                 }
                             }
                             Export.addLog("Create PDF: "+ Export.pdf_files.ToString());
-                            if(Export.pdf_files){
+                            // As in a batch, PDFs are made only after 2021, where Document.Export takes
+                            // PDFExportOptions.
+                            if(Export.pdf_files && Export.versionRevit > 2021){
                                 // Only drawing sheets are selected. The other view type flags
                                 // exist to widen the filter and are all off here.
                                 InputParams inputParams = new InputParams{DrawingSheet = true, ThreeD = false, Detail = false, Elevation = false, FloorPlan = false, Section = false, Rendering = false };
@@ -564,7 +569,7 @@ namespace Selmemex {
                                         progress.upd(Export.DtoD(timeStart), "Отправка на сайт", "Отправка на сайт файла "+ dir + "\\PDF\\" + Export.projectName + "_" + Export.modelName+".pdf");
                                         try{
                                             var formData = new MultipartFormDataContent("Upload----" + DateTime.Now.ToString(CultureInfo.InvariantCulture));
-                                            FileStream fileStream = new FileStream(dir + "\\PDF\\" + Export.projectName + "_" + Export.modelName+".pdf", FileMode.Open);
+                                            using FileStream fileStream = new FileStream(dir + "\\PDF\\" + Export.projectName + "_" + Export.modelName+".pdf", FileMode.Open);
                                             formData.Add(new StreamContent(fileStream), "file", Path.GetFileName(dir + "\\PDF\\" + Export.projectName + "_" + Export.modelName+".pdf"));
                                             HttpResponseMessage resultPOST = PackSelmemex.Post(path1, formData);
                                             string xml = await resultPOST.Content.ReadAsStringAsync();

@@ -1,4 +1,6 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 
 namespace Selmemex
@@ -38,7 +40,7 @@ namespace Selmemex
             Export.password = textBox2.Text;
             IniFile ini = new IniFile(Export.GetDLLFolder() + "/exportbimit.ini");
             ini.Write("Username", checkBox1.Checked ? textBox1.Text : "", "Step1");
-            ini.Write("Password", checkBox1.Checked ? textBox2.Text : "", "Step1");
+            ini.Write("Password", checkBox1.Checked ? Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(textBox2.Text), null, DataProtectionScope.CurrentUser)) : "", "Step1");
         }
     }
 }

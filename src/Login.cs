@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -34,7 +35,7 @@ namespace Selmemex
             Form2 form2 = new Form2();
             IniFile ini = new IniFile(Export.GetDLLFolder() + "/exportbimit.ini");
             string temp_username = ini.Read("Username", "Step1");
-            string temp_password = ini.Read("Password", "Step1");
+            string temp_password = Unprotect(ini.Read("Password", "Step1"));
             if (temp_username != "" && temp_password != "")
             {
                 form2.textBox1.Text = temp_username;
@@ -58,6 +59,20 @@ namespace Selmemex
             }
      
             return Result.Succeeded;
+        }
+
+        // The remembered password is kept encrypted for the Windows user (Form2 writes it); one
+        // that does not decrypt is not offered.
+        private static string Unprotect(string password)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(password), null, DataProtectionScope.CurrentUser));
+            }
+            catch
+            {
+                return "";
+            }
         }
 
         private class Tokens
@@ -263,6 +278,7 @@ namespace Selmemex
                 {
                     Export.addLog("Login step1 error: " + e.Message);
                     TaskDialog.Show("Ошибка", e.Message);
+                    return;
                 }
              
                 //отправить POST-запрос
@@ -321,6 +337,7 @@ namespace Selmemex
                 {
                     Export.addLog("Login step2 error: " + e.Message);
                     TaskDialog.Show("Ошибка", e.Message);
+                    return;
                 }
 
                 //Из заголовка Location берем code=...

@@ -382,19 +382,19 @@ namespace Selmemex
                         //Export
                         if (Export.check3D && Export.string3D != null)
                         {
-                            List<View3D> v3D = new FilteredElementCollector(Export.doc).OfClass(typeof(View3D)).Cast<View3D>().ToList();
+                            // The views are taken from the model opened as the active UI document,
+                            // where they are activated and exported.
+                            List<View3D> v3D = new FilteredElementCollector(Export.app.OpenAndActivateDocument(path).Document).OfClass(typeof(View3D)).Cast<View3D>().ToList();
                             view3D(v3D);
                             Export.addLog("View3D count: " + Export.views.Count.ToString());
                         }
 
                         if (Export.views.Count > 0)
                         {
-                            // The model itself is made the active UI document, so its views are
-                            // activated and exported from it.
-                            Export.app.OpenAndActivateDocument(path);
                             foreach (View3D vw3 in Export.views)
                             {
                                 bool active = false;
+                                Export.ifcFile = false;
                                 try{
                                     Export.app.ActiveUIDocument.ActiveView = vw3;
                                     // These view parameter changes are committed and stay in the
@@ -402,7 +402,7 @@ namespace Selmemex
                                     using (Transaction t = new Transaction(Export.app.ActiveUIDocument.Document)){
                                         t.Start("Change to 3D view");  
                                         vw3.get_Parameter(BuiltInParameter.VIEW_DETAIL_LEVEL).Set(3);
-                                        vw3.get_Parameter(BuiltInParameter.VIEW_DISCIPLINE).Set(6);
+                                        vw3.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE).Set(6);
                                         t.Commit();
                                         active = true;
                                     }                          
@@ -470,7 +470,7 @@ namespace Selmemex
                                             // invariant-culture format, so its text does not
                                             // depend on the user's locale.
                                             var content = new MultipartFormDataContent("Upload----" + DateTime.Now.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                                            var data = new FileStream(Export.path_batch_files + "\\IFC\\" + flnm + Export.fileType, FileMode.Open);
+                                            using var data = new FileStream(Export.path_batch_files + "\\IFC\\" + flnm + Export.fileType, FileMode.Open);
                                                 content.Add(new StreamContent(data), "file", Path.GetFileName(Export.path_batch_files + "\\IFC\\" + flnm + Export.fileType));
 
                                             // Post blocks until the server answers. Only a 200 OK
@@ -519,9 +519,10 @@ namespace Selmemex
                                 try
                                 {
                                     // A whole-model export uses the user's own choices for
-                                    // active-view geometry and site elevation. These overwrite the
-                                    // values a view export may have set earlier on the shared
-                                    // options object.
+                                    // active-view geometry and site elevation, and no view filter.
+                                    // These overwrite the values a view export may have set earlier
+                                    // on the shared options object.
+                                    Export.options.FilterViewId = ElementId.InvalidElementId;
                                     Export.options.AddOption("UseActiveViewGeometry", Export.ifcUseActiveViewGeometry.ToString());
                                     Export.options.AddOption("IncludeSiteElevation", Export.ifcIncludeSiteElevation.ToString());
                                     System.Boolean flag = Export.doc.Export(Export.path_batch_files + "\\IFC", docName + Export.fileType, Export.options);
@@ -563,7 +564,7 @@ namespace Selmemex
                                     try
                                     {
                                         var content = new MultipartFormDataContent("Upload----" + DateTime.Now.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                                        var data = new FileStream(Export.path_batch_files + "\\IFC\\" + docName + Export.fileType, FileMode.Open);
+                                        using var data = new FileStream(Export.path_batch_files + "\\IFC\\" + docName + Export.fileType, FileMode.Open);
                                         content.Add(new StreamContent(data), "file", Path.GetFileName(Export.path_batch_files + "\\IFC\\" + docName + Export.fileType));
 
                                         HttpResponseMessage response = Post(urlBatch, content);
@@ -596,6 +597,9 @@ namespace Selmemex
                                 File.Delete(Export.path_batch_files + "\\IFC\\" + docName + Export.fileType);
                             }
                         }
+                        // The detached copy is closed once exported, so a batch does not keep every
+                        // model open.
+                        Export.doc.Close(false);
                     }
                     else
                     {
@@ -616,9 +620,18 @@ namespace Selmemex
                         foreach (var item_pdf in Export.files_pdf)
                         {
                             string path = item_pdf;
-                            // Unlike the IFC stage, the file is opened in the UI here without a
-                            // try block.
-                            UIDocument uidoc = Export.app.OpenAndActivateDocument(path);
+                            // As in the IFC stage, a file that fails to open is skipped.
+                            UIDocument uidoc;
+                            try
+                            {
+                                uidoc = Export.app.OpenAndActivateDocument(path);
+                            }
+                            catch (Exception ex)
+                            {
+                                Export.addLog("Error uidoc: " + ex.Message);
+                                form4.upd(Export.DtoD(dt), "Ошибка открытия файла", "Ошибка открытия файла: " + path);
+                                continue;
+                            }
                             Document doc = uidoc.Document;
 
                             // Only drawing sheets are collected. The other view types are switched
@@ -727,7 +740,7 @@ namespace Selmemex
                                     try
                                     {
                                         var content = new MultipartFormDataContent("Upload----" + DateTime.Now.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                                        var data = new FileStream(Export.path_batch_files + "\\PDF\\" + doc.Title + ".pdf", FileMode.Open);
+                                        using var data = new FileStream(Export.path_batch_files + "\\PDF\\" + doc.Title + ".pdf", FileMode.Open);
                                         content.Add(new StreamContent(data), "file", Path.GetFileName(Export.path_batch_files + "\\PDF\\" + doc.Title + ".pdf"));
 
                                         // PDFs go to a separate endpoint from IFC files, read from
@@ -808,9 +821,9 @@ namespace Selmemex
             Document doc = null;
             try {
                 OpenOptions oo = new OpenOptions();
-                // The model is detached from its central file and its transmitted flag is cleared,
-                // so the batch never locks or syncs with the central model.
-                oo.DetachFromCentralOption = DetachFromCentralOption.ClearTransmittedSaveAsNewCentral;
+                // The model is detached from its central file, so the batch never locks or syncs
+                // with the central model.
+                oo.DetachFromCentralOption = DetachFromCentralOption.DetachAndPreserveWorksets;
 
                 doc = app.Application.OpenDocumentFile(path, oo);
             }catch (Exception ex) {

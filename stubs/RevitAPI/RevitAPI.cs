@@ -26,7 +26,7 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public class Application
     {
-        public string VersionNumber => "2024";
+        public string VersionNumber { get; set; } = "2024";
 
         public Document OpenDocumentFile(ModelPath modelPath, OpenOptions openOptions)
         {
@@ -43,9 +43,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 namespace Autodesk.Revit.DB
 {
     public enum ViewType { FloorPlan, Elevation, ThreeD, DrawingSheet, Section, Detail, Rendering }
-    public enum BuiltInParameter { VIEW_DETAIL_LEVEL, MODEL_GRAPHICS_STYLE, VIEW_DISCIPLINE }
+    public enum BuiltInParameter { VIEW_DETAIL_LEVEL, MODEL_GRAPHICS_STYLE }
     public enum ExternalFileReferenceType { RevitLink, CADLink, DWFMarkup }
-    public enum DetachFromCentralOption { DoNotDetach, DetachAndPreserveWorksets, ClearTransmittedSaveAsNewCentral }
+    public enum DetachFromCentralOption { DoNotDetach, DetachAndPreserveWorksets }
     public enum IFCVersion { IFC2x3, IFCCOBIE, IFC2x3CV2, IFC2x3FM, IFC2x3BFM, IFC4, IFC4RV, IFC4DTV }
     public enum PageOrientationType { Auto, Landscape, Portrait }
     public enum PaperPlacementType { Center, LowerLeft, Margins }
@@ -53,6 +53,7 @@ namespace Autodesk.Revit.DB
     public class ElementId
     {
         public ElementId(int id) { IntegerValue = id; }
+        public static ElementId InvalidElementId { get; } = new ElementId(-1);
         public int IntegerValue { get; }
     }
 
@@ -62,6 +63,7 @@ namespace Autodesk.Revit.DB
     {
         public ElementId Id { get; internal set; }
         public string Name { get; internal set; }
+        public Document Document { get; internal set; }
     }
 
     public class Parameter
@@ -117,6 +119,7 @@ namespace Autodesk.Revit.DB
                     View view = kind == "View3D" ? new View3D { ViewType = ViewType.ThreeD } : new View { ViewType = ViewType.DrawingSheet };
                     view.Id = new ElementId(Elements.Count + 1);
                     view.Name = value;
+                    view.Document = this;
                     Elements.Add(view);
                 }
             }
@@ -132,7 +135,7 @@ namespace Autodesk.Revit.DB
 
         public bool Export(string folder, string name, IFCExportOptions options)
         {
-            string filter = options.FilterViewId == null ? "" : "View: " + NameOf(options.FilterViewId) + "\n";
+            string filter = (options.FilterViewId ?? ElementId.InvalidElementId).IntegerValue < 0 ? "" : "View: " + NameOf(options.FilterViewId) + "\n";
             File.WriteAllText(Path.Combine(folder, name), "IFC placeholder\nModel: " + Title + "\n" + filter + options.Describe());
             return true;
         }
@@ -143,6 +146,9 @@ namespace Autodesk.Revit.DB
                 + string.Join(", ", viewIds.Select(NameOf)) + "\nOrientation: " + options.PaperOrientation + "\nPlacement: " + options.PaperPlacement + "\n");
             return true;
         }
+
+        // Nothing is held open for a model here.
+        public bool Close(bool saveModified) => true;
     }
 
     public class Transaction : IDisposable
@@ -262,9 +268,16 @@ namespace Autodesk.Revit.UI
 
     public class UIDocument
     {
+        private Autodesk.Revit.DB.View activeView;
         internal UIDocument(Document document) { Document = document; }
         public Document Document { get; }
-        public Autodesk.Revit.DB.View ActiveView { get; set; }
+
+        // As in Revit, only a view of this document can be made active.
+        public Autodesk.Revit.DB.View ActiveView
+        {
+            get => activeView;
+            set => activeView = value.Document == Document ? value : throw new ArgumentException("The view does not belong to this document.");
+        }
     }
 
     public class UIApplication

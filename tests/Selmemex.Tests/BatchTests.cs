@@ -40,10 +40,11 @@ namespace Selmemex.Tests
             Assert.Equal(Result.Succeeded, gui.Press("Pack"));
             gui.Until(() => Gui.Finished);
             Assert.Empty(Directory.GetFiles(Output, "*", SearchOption.AllDirectories));
+            Assert.Empty(Gui.OpenFiles(Output));
         }
 
         [Fact]
-        public void LinksOnAddTheLinkedModelThenExportAsksForItsSettings()
+        public void LinksOnAddTheLinkedModelThenExportAsksForItsSettingsAndTakesTheOpenModel()
         {
             Gui.Run("Tower.rvt", gui =>
             {
@@ -60,6 +61,18 @@ namespace Selmemex.Tests
                 Assert.Equal("Операция отменена!", gui.Messages[0]);
                 Assert.Null(Export.modelUuid);
                 Assert.DoesNotContain("Exports create", gui.Log.Substring(log.Length));
+
+                // The batch ended on Annex, opened detached; Export takes the model open in the UI.
+                string model = Gui.Upload(Project, "8c9f0e61-1d2b-4c3a-b4e5-6f7a8b9c0001");
+                if (Directory.Exists(model)) Directory.Delete(model, true);
+                gui.On<MainForm>(f =>
+                {
+                    f.listBox1.SelectedItem = "Архитектура";
+                    f.button1.PerformClick();
+                }).On<Form3>(f => f.buttonOK.PerformClick());
+                gui.Press("Export");
+                gui.Until(() => File.Exists(Path.Combine(model, "revision", "Башня_Архитектура.ifc")));
+                Assert.Contains("Model: Tower", File.ReadAllText(Path.Combine(model, "revision", "Башня_Архитектура.ifc")));
             });
         }
 
@@ -76,12 +89,14 @@ namespace Selmemex.Tests
         }
 
         [Fact]
-        public void EachViewComesFromItsModelAndASharedLinkIsExportedOnce()
+        public void EachViewComesFromItsModelAModelWithoutThemIsWholeAndASharedLinkIsExportedOnce()
         {
+            File.WriteAllText(Model("Plain.rvt"), "Sheet: C101 Plan\n");
             Gui.Run("Tower.rvt", gui =>
             {
-                Batch(gui, true, "Coord;Facade", "Tower.rvt", "Wing.rvt");
-                Assert.Equal(new[] { "Annex_Coord.ifc", "Tower_Coord.ifc", "Tower_Facade.ifc", "Wing_Coord.ifc" }, Uploaded("revision"));
+                Batch(gui, true, "Coord;Facade", "Tower.rvt", "Wing.rvt", "Plain.rvt");
+                Assert.Equal(new[] { "Annex_Coord.ifc", "Plain.ifc", "Tower_Coord.ifc", "Tower_Facade.ifc", "Wing_Coord.ifc" }, Uploaded("revision"));
+                Assert.DoesNotContain("\nView: ", File.ReadAllText(Gui.Upload(Project, "revision", "Plain.ifc")));
                 Assert.Contains("Model: Annex\nView: Coord\n", File.ReadAllText(Gui.Upload(Project, "revision", "Annex_Coord.ifc")));
                 Assert.Contains("Model: Tower\nView: Facade\n", File.ReadAllText(Gui.Upload(Project, "revision", "Tower_Facade.ifc")));
                 Assert.Single(gui.Log.Split('\n'), l => l.EndsWith("Input file: " + Model("Annex.rvt")));

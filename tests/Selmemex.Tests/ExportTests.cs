@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Selmemex.Tests
@@ -16,9 +17,11 @@ namespace Selmemex.Tests
             gui.SignIn();
             gui.ChooseProject();
             string[] offered = null;
+            bool settingsShown = true;
             gui.On<MainForm>(f =>
             {
                 offered = f.listBox1.Items.Cast<string>().ToArray();
+                settingsShown = Application.OpenForms.OfType<Form3>().Any();
                 f.listBox1.SelectedItem = model;
                 f.button1.PerformClick();
             }).On<Form3>(f =>
@@ -34,6 +37,9 @@ namespace Selmemex.Tests
             gui.Press("Export");
             gui.Until(() => Gui.Finished);
             Assert.Equal(new[] { "Архитектура", "Конструкции" }, offered);
+            // The model is chosen before the settings, and every uploaded file is closed.
+            Assert.False(settingsShown);
+            Assert.Empty(Gui.OpenFiles(Local));
         }
 
         [Fact]
@@ -73,7 +79,7 @@ namespace Selmemex.Tests
         }
 
         [Fact]
-        public void NoSheetsNoPdf()
+        public void NoSheetsOrRevit2021NoPdf()
         {
             File.WriteAllText(Path.Combine(Gui.Bin, "models", "Bare.rvt"), "View3D: Coord\n");
             Gui.Run("Bare.rvt", gui =>
@@ -83,6 +89,13 @@ namespace Selmemex.Tests
                 Assert.True(File.Exists(Path.Combine(model, "revision", "Башня_Конструкции.ifc")));
                 Assert.False(Directory.Exists(Path.Combine(model, "drawing")));
                 Assert.Contains("No pdf cteate: 0 / 0", gui.Log);
+            });
+            Gui.Run("Tower.rvt", gui =>
+            {
+                gui.Host.Application.Application.VersionNumber = "2021";
+                Export(gui, "Архитектура", null, true);
+                Assert.Contains("Post file: Башня_Архитектура.ifc", gui.Log);
+                Assert.DoesNotContain(".pdf", gui.Log);
             });
         }
     }

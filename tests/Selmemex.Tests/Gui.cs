@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Autodesk.Revit.UI;
@@ -169,6 +171,17 @@ namespace Selmemex.Tests
         public static bool Finished => Application.OpenForms.OfType<Form4>().Any(f => f.button1.Text == "Закрыть");
 
         public static string Upload(params string[] path) => Path.Combine(new[] { Uploads }.Concat(path).ToArray());
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        // The files under the folder that this process still holds open.
+        public static string[] OpenFiles(string folder)
+        {
+            byte[] target = new byte[4096];
+            return Enumerable.Range(0, 1024).Select(fd => readlink("/proc/self/fd/" + fd, target, target.Length))
+                .Select(length => length > 0 ? Encoding.UTF8.GetString(target, 0, length) : "").Where(path => path.StartsWith(folder)).ToArray();
+        }
 
         public bool[] Panel => new[] { "Login", "Project", "Export", "Pack", "Exit" }.Select(b => Host.Find(b).Enabled).ToArray();
     }

@@ -18,7 +18,7 @@ namespace Selmemex.Tests
                 Assert.Equal(new[] { false, true, false, false, true }, gui.Panel);
                 IniFile ini = new IniFile(Path.Combine(Gui.Bin, "exportbimit.ini"));
                 Assert.Equal("ivanov", ini.Read("Username", "Step1"));
-                Assert.Equal("Selmemex-2026", ini.Read("Password", "Step1"));
+                Assert.DoesNotContain("Selmemex-2026", File.ReadAllText(Path.Combine(Gui.Bin, "exportbimit.ini")));
 
                 // The next sign-in offers the remembered user; without "remember" it is forgotten.
                 string offered = null;
@@ -37,7 +37,7 @@ namespace Selmemex.Tests
         }
 
         [Fact]
-        public void WrongPasswordOrCancelLeavesOnlyLogin()
+        public void WrongPasswordCancelOrNoPortalLeavesOnlyLogin()
         {
             Gui.Run("Tower.rvt", gui =>
             {
@@ -59,6 +59,21 @@ namespace Selmemex.Tests
                 Assert.Equal("Операция отменена!", gui.Messages[1]);
                 Assert.Null(Export.username);
                 Assert.Null(Export.token);
+
+                // A portal that cannot be reached ends the sign-in at step 1.
+                new IniFile(Path.Combine(Gui.Bin, "exportbimit.ini")).Write("Uri", "https://localhost:1/authserver/login", "Step1");
+                gui.On<Form2>(f =>
+                {
+                    f.textBox1.Text = "ivanov";
+                    f.textBox2.Text = "Selmemex-2026";
+                    f.button1.PerformClick();
+                }).OnMessage("Ошибка");
+                gui.Press("Login");
+                gui.Until(() => gui.Messages.Count == 3);
+                DateTime settled = DateTime.Now.AddSeconds(1);
+                gui.Until(() => DateTime.Now > settled);
+                Assert.DoesNotContain("Content2", gui.Log);
+                Assert.Equal(new[] { true, false, false, false, false }, gui.Panel);
             });
         }
 
