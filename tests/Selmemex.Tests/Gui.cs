@@ -143,15 +143,21 @@ namespace Selmemex.Tests
             }
         }
 
-        public void SignIn()
+        // The next sign-in dialog is answered as ivanov with this password.
+        public Gui OnSignIn(string password, bool remember)
         {
-            On<Form2>(f =>
+            return On<Form2>(f =>
             {
                 f.textBox1.Text = "ivanov";
-                f.textBox2.Text = "Selmemex-2026";
-                f.checkBox1.Checked = true;
+                f.textBox2.Text = password;
+                f.checkBox1.Checked = remember;
                 f.button1.PerformClick();
             });
+        }
+
+        public void SignIn()
+        {
+            OnSignIn("Selmemex-2026", true);
             Press("Login");
             Until(() => Panel[1]);
         }

@@ -41,12 +41,7 @@ namespace Selmemex.Tests
         {
             Gui.Run("Tower.rvt", gui =>
             {
-                gui.On<Form2>(f =>
-                {
-                    f.textBox1.Text = "ivanov";
-                    f.textBox2.Text = "wrong";
-                    f.button1.PerformClick();
-                }).OnMessage("Внимание");
+                gui.OnSignIn("wrong", false).OnMessage("Внимание");
                 gui.Press("Login");
                 gui.Until(() => gui.Messages.Count == 1);
                 Assert.Equal("Ошибка авторизации, шаг 1", gui.Messages[0]);
@@ -62,12 +57,7 @@ namespace Selmemex.Tests
 
                 // A portal that cannot be reached ends the sign-in at step 1.
                 new IniFile(Path.Combine(Gui.Bin, "exportbimit.ini")).Write("Uri", "https://localhost:1/authserver/login", "Step1");
-                gui.On<Form2>(f =>
-                {
-                    f.textBox1.Text = "ivanov";
-                    f.textBox2.Text = "Selmemex-2026";
-                    f.button1.PerformClick();
-                }).OnMessage("Ошибка");
+                gui.OnSignIn("Selmemex-2026", false).OnMessage("Ошибка");
                 gui.Press("Login");
                 gui.Until(() => gui.Messages.Count == 3);
                 DateTime settled = DateTime.Now.AddSeconds(1);
