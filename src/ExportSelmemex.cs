@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 using Revit.Async;
 
 namespace Selmemex {
-    [Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+    [Transaction(TransactionMode.Manual)]
     internal class ExportSelmemex : IExternalCommand {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements) {
             RevitTask.Initialize(commandData.Application);
@@ -32,8 +32,8 @@ namespace Selmemex {
                 TaskDialog.Show("Ошибка", e.Message);
             }
             
-            // Both flags are cleared when Execute returns, which comes after the synchronous part
-            // of Models and Exports, not necessarily after they finish. The settings dialog in
+            // Both flags are cleared when Execute returns, which comes after Models and the
+            // synchronous part of Exports, not necessarily after Exports finishes. The settings dialog in
             // Exports is shown only while ifcFile is false, so it is cleared on entry as well: a
             // per-view or batch export that ends later leaves it true.
             Export.ifcFile = false;
@@ -85,7 +85,7 @@ namespace Selmemex {
             IniFile iniFile = new IniFile(Export.GetDLLFolder() + "/exportbimit.ini");            
             // The progress window stays on top unless the ini key holds exactly "no". Any other
             // value, including an empty one, keeps TopMost on.
-            if (iniFile.Read("Top", "Logo").ToString() != "no") {
+            if (iniFile.Read("Top", "Logo") != "no") {
                 progress.TopMost = true;
             }
 
@@ -232,11 +232,10 @@ namespace Selmemex {
                             // from the start of the export, not from the settings dialog.
                             timeStart = DateTime.Now;
                             progress.upd("0", "Экспорт в ifc", "Экспорт->ifc "+Export.doc.PathName);
-                            Export.addLog(("Exports create file begin"));
-                            List<string> ff = new List<string>();
-                            List<string> ff2 = new List<string>();
+                            Export.addLog("Exports create file begin");
+                            List<string> addLinks = new List<string>();
+                            List<string> delLinks = new List<string>();
                             ModelPath path = ModelPathUtils.ConvertUserVisiblePathToModelPath(Export.doc.PathName);
-                            string umpath = ModelPathUtils.ConvertModelPathToUserVisiblePath(path);
                             // Transmission data is read from the saved file on disk, so links
                             // added since the last save are not listed. A null result means the
                             // file has no transmission data, and the link list is left unchanged.
@@ -249,7 +248,7 @@ namespace Selmemex {
                                     // The reference type is compared through its name, so only
                                     // references whose type prints as "RevitLink" are considered.
                                     if (extRefType.ToString()== "RevitLink"){
-                                        var path2 = string.Format("{0}", ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetAbsolutePath()));
+                                        var path2 = ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetAbsolutePath());
                                         if (Export.link_files){
                                             // Links are collected first and applied to
                                             // Export.files after the loop. With link_files on,
@@ -257,28 +256,28 @@ namespace Selmemex {
                                             // it off, every link path is removed, and removing a
                                             // path that is not present does nothing.
                                             if(!Export.files.Contains(path2)){
-                                                ff.Add(path2);
+                                                addLinks.Add(path2);
                                                 Export.addLog("Add: " + path2);
                                             
                                             }
                                         }
                                         else{
-                                                ff2.Add(path2);
+                                                delLinks.Add(path2);
                                                 Export.addLog("Del: " + path2);
                                             
                                         }
                                     }
                                 }
                             }
-                            if (ff.Count > 0){
+                            if (addLinks.Count > 0){
                                 
-                                foreach (var eee in ff){
-                                    Export.files.Add(eee);
+                                foreach (var link in addLinks){
+                                    Export.files.Add(link);
                                 }
                             }
-                            if (ff2.Count>0){
-                                foreach (var eee in ff2){
-                                    Export.files.Remove(eee);
+                            if (delLinks.Count>0){
+                                foreach (var link in delLinks){
+                                    Export.files.Remove(link);
                                 }
                             }
                             
@@ -287,7 +286,7 @@ namespace Selmemex {
                             if(Export.canselExport){return;}
                             Export.ifcFile = false;
                             progress.upd(Export.DtoD(timeStart), "Экспорт rvt -> ifc", "Экспорт rvt -> ifc ");
-                            string PPP = Export.projectName + "_" + Export.modelName;
+                            string baseName = Export.projectName + "_" + Export.modelName;
                             if(Export.canselExport){return;}
                             // PackSelmemex.view3D fills Export.views from all 3D views in the
                             // document, using the filter text chosen in the settings dialog. When
@@ -299,7 +298,7 @@ namespace Selmemex {
                             if (Export.views.Count > 0){
                                 
                                 foreach (View3D view in Export.views){
-                                    bool ac = false;
+                                    bool active = false;
                                     Export.ifcFile = false;
                                     try{
                                         // The view must be made active first, because the per-view
@@ -313,7 +312,7 @@ namespace Selmemex {
                                             view.get_Parameter(BuiltInParameter.VIEW_DETAIL_LEVEL).Set(3);
                                             view.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE).Set(6);
                                             transaction6.Commit();
-                                            ac = true;
+                                            active = true;
                                         }
                                     }
                                     catch (Exception e){
@@ -321,19 +320,18 @@ namespace Selmemex {
                                     }
                                     // A view whose activation or settings change threw is skipped
                                     // entirely: no file, no branch, no upload.
-                                    if (ac){ 
+                                    if (active){ 
                                         string modelName = view.Name;
                                         // Blocks the Revit thread until the lookup finishes.
                                         // subModelUuid is expected to hold the branch matching the
                                         // view name, or null when none exists.
                                         Task.Run(() => ChoosModel.SubModlist(view.Name)).Wait();
                                         if (Export.subModelUuid == null){
-                                            string uriM = null;
                                             // The AddBranch template gets {title} replaced by the
                                             // view name and {parentUuid} replaced by the selected
                                             // model. The new branch uuid is read from the "uuid"
                                             // field of the JSON response.
-                                            uriM = iniFile.Read("AddBranch","Models");
+                                            string uriM = iniFile.Read("AddBranch","Models");
                                             uriM = uriM.Replace("{title}",view.Name); 
                                             uriM = uriM.Replace("{parentUuid}",Export.modelUuid);  
                                             Task.Run(() => ChoosModel.AddModel(uriM)).Wait();
@@ -404,7 +402,6 @@ namespace Selmemex {
                                                         Export.addLog("Error View3D post file "+ Path.GetFileName(dir + "\\IFC\\" + modelName + Export.fileType) + " Status:" + resultPOST.StatusCode.ToString());
                                                         progress.upd(Export.DtoD(timeStart), "Ошибка передачи View3D файла", "Ошибка передачи View3D файла");
                                                     }
-                                                    resultPOST = null;
                                                 }
                                                 catch (Exception e){
                                                     Export.addLog("Exports step2 error: " + e.Message);
@@ -416,7 +413,6 @@ namespace Selmemex {
                                             }
                                             File.Delete(dir+"\\IFC\\"+ modelName+ Export.fileType);
                                         }
-                                        modelName = null;
                                     }
                                 }
                             }
@@ -430,11 +426,11 @@ namespace Selmemex {
                                         Export.options.AddOption("IncludeSiteElevation", Export.ifcIncludeSiteElevation.ToString());
                                         // Output name is project_model plus the extension chosen
                                         // above, for example "Tower_Main.ifczip".
-                                        export = Export.doc.Export(dir + "\\IFC", PPP + Export.fileType, Export.options);
+                                        export = Export.doc.Export(dir + "\\IFC", baseName + Export.fileType, Export.options);
                                         if (export){
                                             transaction3.RollBack();
-                                            Export.addLog("Exports create file " + dir + "\\IFC\\" + PPP + Export.fileType + " : " + export);
-                                            progress.upd(Export.DtoD(timeStart), "Файл экспорта создан", "Создан файл " + dir + "\\IFC\\" + PPP + Export.fileType);
+                                            Export.addLog("Exports create file " + dir + "\\IFC\\" + baseName + Export.fileType + " : " + export);
+                                            progress.upd(Export.DtoD(timeStart), "Файл экспорта создан", "Создан файл " + dir + "\\IFC\\" + baseName + Export.fileType);
                                             progress.updStat(1);
                                             Export.ifcFile = true;
                                         }
@@ -455,7 +451,7 @@ namespace Selmemex {
                                 if(Export.canselExport){return;}
                                 if (Export.ifcFile){
                                     if (upload != "NO"){
-                                        progress.upd(Export.DtoD(timeStart), "Отправка на сайт", "Отправка на сайт файла "+ dir + "\\IFC\\" + PPP + Export.fileType);
+                                        progress.upd(Export.DtoD(timeStart), "Отправка на сайт", "Отправка на сайт файла "+ dir + "\\IFC\\" + baseName + Export.fileType);
                                         try{
                                             string path1 = iniFile.Read("Uri", "Export");
                                             // The whole-model IFC goes to the selected model's
@@ -463,21 +459,20 @@ namespace Selmemex {
                                             // instead.
                                             path1 = path1.Replace("{modeluuid}", Export.modelUuid);
                                             var formData = new MultipartFormDataContent("Upload----" + DateTime.Now.ToString(CultureInfo.InvariantCulture));
-                                            using FileStream fileStream = new FileStream(dir + "\\IFC\\" + PPP + Export.fileType, FileMode.Open);
-                                            formData.Add(new StreamContent(fileStream), "file", Path.GetFileName(dir + "\\IFC\\" + PPP + Export.fileType));
+                                            using FileStream fileStream = new FileStream(dir + "\\IFC\\" + baseName + Export.fileType, FileMode.Open);
+                                            formData.Add(new StreamContent(fileStream), "file", Path.GetFileName(dir + "\\IFC\\" + baseName + Export.fileType));
                                             HttpResponseMessage resultPOST = PackSelmemex.Post(path1, formData);
                                             string xml = await resultPOST.Content.ReadAsStringAsync();
                                             Export.addLog("XML: "+xml);
                                             if (resultPOST.IsSuccessStatusCode && resultPOST.StatusCode.ToString()== "OK"){
-                                                Export.addLog("Post file: " + Path.GetFileName(dir + "\\IFC\\" + PPP + Export.fileType) + " Status: " + resultPOST.StatusCode.ToString());
+                                                Export.addLog("Post file: " + Path.GetFileName(dir + "\\IFC\\" + baseName + Export.fileType) + " Status: " + resultPOST.StatusCode.ToString());
                                                 progress.upd(Export.DtoD(timeStart), "Файл отправлен", "Файл отправлен");
                                                 progress.updStat(3);
                                             }
                                             else{
-                                                Export.addLog("Error post file "+ Path.GetFileName(dir + "\\IFC\\" + PPP + Export.fileType) + " Status:" + resultPOST.StatusCode.ToString());
+                                                Export.addLog("Error post file "+ Path.GetFileName(dir + "\\IFC\\" + baseName + Export.fileType) + " Status:" + resultPOST.StatusCode.ToString());
                                                 progress.upd(Export.DtoD(timeStart), "Ошибка передачи файла", "Ошибка передачи файла");
                                             }
-                                            resultPOST = null;
                                         }
                                         catch (Exception e){
                                             Export.addLog("Exports step2 error: " + e.Message);
@@ -487,7 +482,7 @@ namespace Selmemex {
                                     else{
                                         progress.upd(Export.DtoD(timeStart), "Без передачи файла", "Без передачи файла");
                                     }
-                                    File.Delete(dir+"\\IFC\\"+ PPP+ Export.fileType);
+                                    File.Delete(dir+"\\IFC\\"+ baseName+ Export.fileType);
                                 }
                             }
                             Export.addLog("Create PDF: "+ Export.pdf_files.ToString());
@@ -508,17 +503,14 @@ namespace Selmemex {
                                         .Where(vw => !vw.IsTemplate && vw.CanBePrinted && ((inputParams.DrawingSheet && vw.ViewType == ViewType.DrawingSheet) || (inputParams.ThreeD && vw.ViewType == ViewType.ThreeD) || (inputParams.Detail && vw.ViewType == ViewType.Detail) || (inputParams.Elevation && vw.ViewType == ViewType.Elevation) || (inputParams.FloorPlan && vw.ViewType == ViewType.FloorPlan) || (inputParams.Rendering && vw.ViewType == ViewType.Rendering) || (inputParams.Section && vw.ViewType == ViewType.Section)))
                                         .ToList<View>();
                                     IList<ElementId> elements = new List<ElementId>();
-                                    for (int i = 0; i < list.Count && i < list.Count; i++) {
+                                    for (int i = 0; i < list.Count; i++) {
                                         Export.addLog(list[i].Name + ", view type is: " + list[i].ViewType.ToString());
                                         elements.Add(list[i].Id);
                                     }
                                     // With no sheets, no PDF is attempted, and pdfFile stays false
                                     // so the upload step is skipped.
                                     if (0 < list.Count) {
-                                        PDFExportOptions pdfExportOptions = null;
-                                        if (Export.versionRevit > 2021){
-                                            pdfExportOptions = new PDFExportOptions();
-                                        }
+                                        PDFExportOptions pdfExportOptions = new PDFExportOptions();
                                         pdfExportOptions.FileName = Export.projectName + "_" + Export.modelName;
                                         // Combine writes all sheets into one file named by
                                         // FileName, which the upload step expects at
@@ -588,7 +580,6 @@ namespace Selmemex {
                                                 Export.addLog("Error post file "+ Path.GetFileName(dir + "\\PDF\\" + Export.projectName + "_" + Export.modelName+".pdf") + " Status:" + resultPOST.StatusCode.ToString());
                                                 progress.upd(Export.DtoD(timeStart), "Ошибка передачи файла", "Ошибка передачи файла");
                                             }
-                                            resultPOST = null;
                                         }
                                         catch (Exception e){
                                                 Export.addLog("Exports step3 error: " + e.Message);
@@ -604,12 +595,9 @@ namespace Selmemex {
                                     Export.addLog("No send file pdf");
                                 }
                             }
-                            PPP = null;
                         }
                     }
                 }
-                dir = null;
-                upload = null;
             }
             else{
                 // projectName is null when no project is open or chosen, so nothing is exported or
