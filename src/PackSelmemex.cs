@@ -71,8 +71,8 @@ namespace Selmemex
 
                 // Form3 is modal. Everything below reads the values the user chose in it,
                 // including the cancel flag checked further down.
-                Form3 frm4 = new Form3(true);
-                frm4.ShowDialog();
+                Form3 settings = new Form3(true);
+                settings.ShowDialog();
 
                 // A fresh options object per run. AddOption calls from an earlier run therefore do
                 // not carry over.
@@ -208,7 +208,7 @@ namespace Selmemex
         }
 
         /// <summary>
-        /// GO
+        /// Exports each chosen model to IFC and, if asked, its sheets to PDF, and uploads the files.
         /// </summary>
         public static async void Batch()
         {
@@ -224,9 +224,9 @@ namespace Selmemex
             Form4 form4 = new Form4();
             form4.Text = "Пакетный экспорт моделей";
             // The progress window stays on top unless the Logo/Top entry is exactly "no".
-            if (ini.Read("Top", "Logo").ToString() != "no") form4.TopMost = true;
+            if (ini.Read("Top", "Logo") != "no") form4.TopMost = true;
             form4.Show();
-            DateTime dt = System.DateTime.Now;
+            DateTime dt = DateTime.Now;
             form4.upd("0", "Начало операции", "Начало операции");
 
             // Both a file list and an output folder are required. Otherwise the window only
@@ -287,10 +287,9 @@ namespace Selmemex
                     {
                         // Transmission data is read from the saved file on disk, so links added
                         // but not yet saved are not seen.
-                        var aa = ModelPathUtils.ConvertUserVisiblePathToModelPath(doc.PathName);
-                        ModelPathUtils.ConvertModelPathToUserVisiblePath(aa);
+                        var modelPath = ModelPathUtils.ConvertUserVisiblePathToModelPath(doc.PathName);
 
-                        var transmissionData = TransmissionData.ReadTransmissionData(aa);
+                        var transmissionData = TransmissionData.ReadTransmissionData(modelPath);
                         if (transmissionData != null)
                         {
                             foreach (ElementId id in transmissionData.GetAllExternalFileReferenceIds())
@@ -301,7 +300,7 @@ namespace Selmemex
                                 // external references are ignored.
                                 if (type.ToString() == "RevitLink")
                                 {
-                                    string link_path = string.Format("{0}", ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetAbsolutePath()));
+                                    string link_path = ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetAbsolutePath());
                                     // With links enabled, each link path not already chosen is
                                     // queued for export. With links disabled, the link path is
                                     // removed instead, even if the user also selected it directly.
@@ -359,9 +358,8 @@ namespace Selmemex
                 }
 
                 Export.addLog("Batch transfer " + Export.path_batch_files);
-                foreach (var item in Export.files)
+                foreach (string path in Export.files)
                 {
-                    string path = item;
                     // Cancel is checked before each model. A cancel ends Batch immediately,
                     // skipping the PDF stage and the final status text.
                     if (Export.canselExport) return;
@@ -427,7 +425,7 @@ namespace Selmemex
                                         Export.options.AddOption("UseActiveViewGeometry", "true");
                                         Export.options.AddOption("IncludeSiteElevation", "true");
                                         Export.options.FilterViewId = Export.app.ActiveUIDocument.ActiveView.Id; //set 3D filter
-                                        System.Boolean flag = Export.app.ActiveUIDocument.Document.Export(Export.path_batch_files + "\\IFC", flnm + Export.fileType, Export.options);
+                                        bool flag = Export.app.ActiveUIDocument.Document.Export(Export.path_batch_files + "\\IFC", flnm + Export.fileType, Export.options);
                                         if (flag)
                                         {
                                             // The transaction is rolled back whether or not the
@@ -489,7 +487,6 @@ namespace Selmemex
                                                 Export.addLog("Error View3D post file " + Path.GetFileName(Export.path_batch_files + "\\IFC\\" + flnm + Export.fileType) + " Status:" + response.StatusCode.ToString());
                                                 form4.upd(Export.DtoD(dt), "Ошибка передачи View3D файла", "Ошибка передачи View3D файла");
                                             }
-                                            response = null;
                                         }
                                         catch (Exception e)
                                         {
@@ -504,7 +501,6 @@ namespace Selmemex
                                     //Delete Export File
                                     File.Delete(Export.path_batch_files + "\\IFC\\" + flnm + Export.fileType);
                                 }
-                                flnm = null;
                             }
                             // Cleared so the next model starts from its own view list.
                             Export.views.Clear();
@@ -525,7 +521,7 @@ namespace Selmemex
                                     Export.options.FilterViewId = ElementId.InvalidElementId;
                                     Export.options.AddOption("UseActiveViewGeometry", Export.ifcUseActiveViewGeometry.ToString());
                                     Export.options.AddOption("IncludeSiteElevation", Export.ifcIncludeSiteElevation.ToString());
-                                    System.Boolean flag = Export.doc.Export(Export.path_batch_files + "\\IFC", docName + Export.fileType, Export.options);
+                                    bool flag = Export.doc.Export(Export.path_batch_files + "\\IFC", docName + Export.fileType, Export.options);
                                     if (flag)
                                     {
                                         // Rolled back on success and on failure, so the detached
@@ -581,7 +577,6 @@ namespace Selmemex
                                             Export.addLog("Error post file " + Path.GetFileName(Export.path_batch_files + "\\IFC\\" + docName + Export.fileType) + " Status:" + response.StatusCode.ToString());
                                             form4.upd(Export.DtoD(dt), "Ошибка передачи файла", "Ошибка передачи файла");
                                         }
-                                        response = null;
                                     }
                                     catch (Exception e)
                                     {
@@ -607,7 +602,6 @@ namespace Selmemex
                         form4.upd(Export.DtoD(dt), "Ошибка открытия файла", "Ошибка открытия файла");
                         form4.updStat(2);
                     }
-                    docName = null;
                 }
 
                 // PDF export runs only on versions after 2021, because Document.Export with
@@ -617,9 +611,8 @@ namespace Selmemex
                     Export.addLog("Create PDF: " + Export.pdf_files.ToString());
                     if (Export.pdf_files)
                     {
-                        foreach (var item_pdf in Export.files_pdf)
+                        foreach (string path in Export.files_pdf)
                         {
-                            string path = item_pdf;
                             // As in the IFC stage, a file that fails to open is skipped.
                             UIDocument uidoc;
                             try
@@ -689,10 +682,10 @@ namespace Selmemex
                                         exportOptions.PaperOrientation = PageOrientationType.Auto;
                                         exportOptions.PaperPlacement = PaperPlacementType.Center;
 
-                                        string flnm = Export.path_batch_files + "\\PDF";
+                                        string exportFolderPath = Export.path_batch_files + "\\PDF";
                                         try
                                         {
-                                            System.Boolean flag = doc.Export(flnm, ViewIdList, exportOptions);
+                                            bool flag = doc.Export(exportFolderPath, ViewIdList, exportOptions);
                                             if (flag)
                                             {
                                                 // The export makes no intended model change, so the
@@ -759,7 +752,6 @@ namespace Selmemex
                                             Export.addLog("Error post file " + Path.GetFileName(Export.path_batch_files + "\\PDF\\" + doc.Title + ".pdf") + " Status:" + response.StatusCode.ToString());
                                             form4.upd(Export.DtoD(dt), "Ошибка передачи файла", "Ошибка передачи файла");
                                         }
-                                        response = null;
                                     }
                                     catch (Exception e)
                                     {
@@ -820,12 +812,12 @@ namespace Selmemex
             // and moves on to the next model.
             Document doc = null;
             try {
-                OpenOptions oo = new OpenOptions();
+                OpenOptions openOptions = new OpenOptions();
                 // The model is detached from its central file, so the batch never locks or syncs
                 // with the central model.
-                oo.DetachFromCentralOption = DetachFromCentralOption.DetachAndPreserveWorksets;
+                openOptions.DetachFromCentralOption = DetachFromCentralOption.DetachAndPreserveWorksets;
 
-                doc = app.Application.OpenDocumentFile(path, oo);
+                doc = app.Application.OpenDocumentFile(path, openOptions);
             }catch (Exception ex) {
                 Export.addLog("OpenDetached error: " + ex.Message);
             }
