@@ -51,7 +51,7 @@ namespace Selmemex
 
             if (Export.username != null && Export.password != null)
             {
-                Log();
+                LogIn();
             }
             else
             {
@@ -81,7 +81,7 @@ namespace Selmemex
             public string token { get; set; } = "";
         }
 
-        public async Task Log()
+        public async Task LogIn()
         {
             await oauthSelmemex();
             if (Export.token != null && Export.tokenBase != null)
