@@ -32,8 +32,8 @@ namespace Selmemex {
                 TaskDialog.Show("Ошибка", e.Message);
             }
             
-            // Both flags are cleared when Execute returns, which comes after Models and the
-            // synchronous part of Exports, not necessarily after Exports finishes. The settings dialog in
+            // Both flags are cleared when Execute returns, which comes after Models and the synchronous
+            // part of Exports, not necessarily after Exports finishes. The settings dialog in
             // Exports is shown only while ifcFile is false, so it is cleared on entry as well: a
             // per-view or batch export that ends later leaves it true.
             Export.ifcFile = false;
